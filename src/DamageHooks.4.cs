@@ -20,19 +20,19 @@ internal static partial class DamageHooks
 
         switch (part)
         {
-            case PlayerDamageReceiver.BodyPart.ARM_L: mapped = PlayerDamageReceiver.BodyPart.ARM_R; break;
-            case PlayerDamageReceiver.BodyPart.FOREARM_L: mapped = PlayerDamageReceiver.BodyPart.FOREARM_R; break;
-            case PlayerDamageReceiver.BodyPart.HAND_L: mapped = PlayerDamageReceiver.BodyPart.HAND_R; break;
-            case PlayerDamageReceiver.BodyPart.ARM_R: mapped = PlayerDamageReceiver.BodyPart.ARM_L; break;
-            case PlayerDamageReceiver.BodyPart.FOREARM_R: mapped = PlayerDamageReceiver.BodyPart.FOREARM_L; break;
-            case PlayerDamageReceiver.BodyPart.HAND_R: mapped = PlayerDamageReceiver.BodyPart.HAND_L; break;
+            case PlayerDamageReceiver.BodyPart.Arm_Upper_Left: mapped = PlayerDamageReceiver.BodyPart.Arm_Upper_Right; break;
+            case PlayerDamageReceiver.BodyPart.Arm_Lower_Left: mapped = PlayerDamageReceiver.BodyPart.Arm_Lower_Right; break;
+            case PlayerDamageReceiver.BodyPart.Hand_Left: mapped = PlayerDamageReceiver.BodyPart.Hand_Right; break;
+            case PlayerDamageReceiver.BodyPart.Arm_Upper_Right: mapped = PlayerDamageReceiver.BodyPart.Arm_Upper_Left; break;
+            case PlayerDamageReceiver.BodyPart.Arm_Lower_Right: mapped = PlayerDamageReceiver.BodyPart.Arm_Lower_Left; break;
+            case PlayerDamageReceiver.BodyPart.Hand_Right: mapped = PlayerDamageReceiver.BodyPart.Hand_Left; break;
 
-            case PlayerDamageReceiver.BodyPart.LEG_L: mapped = PlayerDamageReceiver.BodyPart.LEG_R; break;
-            case PlayerDamageReceiver.BodyPart.FOOT_L: mapped = PlayerDamageReceiver.BodyPart.FOOT_R; break;
-            case PlayerDamageReceiver.BodyPart.TOES_L: mapped = PlayerDamageReceiver.BodyPart.TOES_R; break;
-            case PlayerDamageReceiver.BodyPart.LEG_R: mapped = PlayerDamageReceiver.BodyPart.LEG_L; break;
-            case PlayerDamageReceiver.BodyPart.FOOT_R: mapped = PlayerDamageReceiver.BodyPart.FOOT_L; break;
-            case PlayerDamageReceiver.BodyPart.TOES_R: mapped = PlayerDamageReceiver.BodyPart.TOES_L; break;
+            case PlayerDamageReceiver.BodyPart.Leg_Upper_Left: mapped = PlayerDamageReceiver.BodyPart.Leg_Upper_Right; break;
+            case PlayerDamageReceiver.BodyPart.Leg_Lower_Left: mapped = PlayerDamageReceiver.BodyPart.Leg_Lower_Right; break;
+            case PlayerDamageReceiver.BodyPart.Foot_Left: mapped = PlayerDamageReceiver.BodyPart.Foot_Right; break;
+            case PlayerDamageReceiver.BodyPart.Leg_Upper_Right: mapped = PlayerDamageReceiver.BodyPart.Leg_Upper_Left; break;
+            case PlayerDamageReceiver.BodyPart.Leg_Lower_Right: mapped = PlayerDamageReceiver.BodyPart.Leg_Lower_Left; break;
+            case PlayerDamageReceiver.BodyPart.Foot_Right: mapped = PlayerDamageReceiver.BodyPart.Foot_Left; break;
             default: mapped = part; break;
         }
         return mapped;
@@ -560,7 +560,7 @@ internal static partial class DamageHooks
         // prevent a match.
         woundId &= 0x1FFFFFFFu;
         Wound wound = RemoteWounds.Find(candidate =>
-            candidate.OwnerSmallId == ownerId && candidate.WoundId == woundId);
+            candidate.OwnerId == ownerId && candidate.WoundId == woundId);
         if (wound == null) return;
         StartWoundFade(wound, remainingSeconds, false, true);
     }

@@ -27,7 +27,7 @@ namespace Ralnoza
             bool catastrophic)
         {
             // A severed head is concealed and bleeds from the neck instead.
-            if (receiver.bodyPart == PlayerDamageReceiver.BodyPart.HEAD && RalnozaMod.HideHeadOnSevere && Injuries[5].Broken)
+            if (receiver.bodyPart == PlayerDamageReceiver.BodyPart.Head && RalnozaMod.HideHeadOnSevere && Injuries[5].Broken)
             {
                 AddNeckWound(rig, Injuries[5].ExpiresAt);
                 return;
@@ -101,7 +101,7 @@ namespace Ralnoza
             // SevereBleedMultiplier is at least 1. Because it is persistent, trimming removes it
             // only once every wound is persistent. Being stump-eligible, it gets stump gore and
             // may roll a spur.
-            AddWoundAt(anchor, neck.position - neck.up * 0.025f, -neck.up, true, Time.time + RalnozaMod.SeveredBleedDuration, true, PlayerDamageReceiver.BodyPart.NECK, severity: 8f, syncToFusion: true, boneProtrusionEligible: true);
+            AddWoundAt(anchor, neck.position - neck.up * 0.025f, -neck.up, true, Time.time + RalnozaMod.SeveredBleedDuration, true, PlayerDamageReceiver.BodyPart.Neck, severity: 8f, syncToFusion: true, boneProtrusionEligible: true);
         }
 
         // Picks the humanoid bone nearest to the wound's source so remote
@@ -128,9 +128,9 @@ namespace Ralnoza
                     // itself when it has no parent.
                     sourceBone = boneAtDigit != null && boneAtDigit.parent != null ? boneAtDigit.parent : boneAtDigit;
                 }
-                else if (sourcePart == PlayerDamageReceiver.BodyPart.HEAD)
+                else if (sourcePart == PlayerDamageReceiver.BodyPart.Head)
                     sourceBone = animator.GetBoneTransform(HumanBodyBones.Head);
-                else if (sourcePart == PlayerDamageReceiver.BodyPart.NECK)
+                else if (sourcePart == PlayerDamageReceiver.BodyPart.Neck)
                     sourceBone = animator.GetBoneTransform(HumanBodyBones.Neck);
                 else if (sourcePart.HasValue && IsHideablePart(sourcePart.Value))
                 {
@@ -679,7 +679,7 @@ namespace Ralnoza
             }
         }
 
-        private static Material GetMarkMaterial()
+        internal static Material GetMarkMaterial()
         {
             // Built once and cached; every mark and drop shares this material and its texture.
             if (_markMaterial != null)

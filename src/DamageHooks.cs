@@ -467,7 +467,7 @@ internal static partial class DamageHooks
             {
                 Transform digit = animator.GetBoneTransform((HumanBodyBones)specificBoneId);
                 if (digit == null) return false;
-                HumanBodyBones parentHand = part == PlayerDamageReceiver.BodyPart.ArmL
+                HumanBodyBones parentHand = MapPart(part) == LimbGroup.LeftArm
                     ? HumanBodyBones.LeftHand : HumanBodyBones.RightHand;
                 Transform hand = animator.GetBoneTransform(parentHand);
                 // Finger stumps anchor on the hand, or on the digit's parent when the avatar has
@@ -570,7 +570,7 @@ internal static partial class DamageHooks
         selected = HumanBodyBones.LastBone;
         if (avatar == null || avatar.animator == null)
             return false;
-        HumanBodyBones[] fingers = handPart == PlayerDamageReceiver.BodyPart.ArmL
+        HumanBodyBones[] fingers = MapPart(handPart) == LimbGroup.LeftArm
             ? LeftFingerBones : RightFingerBones;
         float closest = float.MaxValue;
         foreach (HumanBodyBones candidate in fingers)

@@ -545,7 +545,7 @@ namespace Ralnoza
         internal static bool AimLockSoundEnabled => _enabled?.Value == true && _aimLockSoundEnabled?.Value == true;
         internal static float AimLockSoundVolume => Mathf.Clamp(_aimLockSoundVolume?.Value ?? 0.36f, 0f, 0.8f);
         internal static bool NightVisionRequested => _nightVisionEnabled?.Value == true;
-        internal static int NightVisionBinding => Mathf.Clamp(_nightVisionBinding?.Value ?? 2, 0, 6);
+        internal static int NightVisionBinding => Mathf.Clamp(_nightVisionBinding?.Value ?? 2, 0, 12);
         internal static float NightVisionRange => Mathf.Clamp(_nightVisionRange?.Value ?? 18f, 5f, 45f);
         internal static float NightVisionPower => Mathf.Clamp(_nightVisionPower?.Value ?? 2.2f, 0.2f, 5f);
         internal static float NightVisionGreen => Mathf.Clamp(_nightVisionGreen?.Value ?? 0.07f, 0f, 0.25f);
