@@ -170,10 +170,11 @@ public static class Host
         Hooking.OnPlayerDamageReceived?.Invoke(Scene.Local.Rig, damage);
     }
 
+    /// <summary>The local player's right hand lands the blow.</summary>
     private static void HitRemote(PlayerBody target, BodyPart part, float damage)
     {
         target.Health.curr_Health = Math.Max(0f, target.Health.curr_Health - damage);
-        Strike(target.Receivers[part], damage, null);
+        Strike(target.Receivers[part], damage, Scene.Local.RightHand.transform.position);
     }
 
     /// <summary>The attack comes from in front of the part (or from the given point) toward it.</summary>

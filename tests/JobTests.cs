@@ -152,6 +152,10 @@ public sealed class JobTests : ModTest
 
         Run("hitnpc 10 item");
         Assert.Contains(Objects("Ralnoza_ImpactBloodMark"), m => m.transform.parent == Scene.Local.Gun.transform);
+
+        Join(2);
+        Run("hitplayer 2 Torso 10");
+        Assert.Equal(2, Objects("Ralnoza_ImpactBloodMark").Count(m => m.transform.parent == Scene.Local.RightHand.transform));
     }
 
     [Fact]

@@ -18,7 +18,7 @@ namespace Ralnoza.Tests;
 /// <summary>
 /// The mod is loaded once per process by the example host, into a working folder whose preferences
 /// file was edited by hand beforehand. Each test starts from a clean state: players gone, menu values
-/// as loaded, the local player resurrected and the level unloaded.
+/// as loaded, the mod switched off and on, the local player resurrected and the level unloaded.
 /// </summary>
 public abstract class ModTest
 {
@@ -56,6 +56,9 @@ public abstract class ModTest
             else if (element is FloatElement f) f.SetValue((float)value);
             else ((IntElement)element).SetValue((int)value);
         }
+        // Switching the mod off and on clears what a level unload leaves, such as impact blood.
+        Menu("Enabled", false);
+        Menu("Enabled", true);
         Run("resurrect", "unload", "frames 1");
     }
 
