@@ -77,7 +77,7 @@ namespace MelonLoader
 
         public static MelonPreferences_Category CreateCategory(string identifier, string display_name = null)
         {
-            var category = new MelonPreferences_Category(identifier, display_name ?? identifier);
+            var category = new MelonPreferences_Category(identifier);
             Categories.Add(category);
             return category;
         }
@@ -116,14 +116,9 @@ namespace MelonLoader
     {
         internal readonly List<MelonPreferences_Entry> Entries = new List<MelonPreferences_Entry>();
 
-        internal MelonPreferences_Category(string identifier, string displayName)
-        {
-            Identifier = identifier;
-            DisplayName = displayName;
-        }
+        internal MelonPreferences_Category(string identifier) { Identifier = identifier; }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value)
         {
@@ -152,12 +147,10 @@ namespace MelonLoader
     {
         internal MelonPreferences_Entry(string identifier, T defaultValue) : base(identifier)
         {
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
 
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
         /// <summary>A saved value of the wrong kind is ignored and the default kept.</summary>
         internal void Load(TomlValue saved)

@@ -26,12 +26,6 @@ namespace UnityEngine
             Array.Copy(data, 0, _samples, offsetSamples * channels, data.Length);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(_samples, offsetSamples * channels, data, 0, Math.Min(data.Length, _samples.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }

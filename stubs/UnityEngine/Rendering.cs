@@ -50,7 +50,6 @@ namespace UnityEngine
         public Color endColor { get; set; }
 
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, _positions, Math.Min(positions.Length, _positions.Length));
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public sealed class Shader : Object
@@ -200,7 +199,6 @@ namespace UnityEngine
         internal override void OnAttached() => gameObject.AddComponent<ParticleSystemRenderer>();
 
         public void Play(bool withChildren = true) => isPlaying = true;
-        public void Stop(bool withChildren = true) => isPlaying = false;
         public void Emit(int count) => emittedCount += Math.Max(0, count);
 
         private T Get<T>(string key, T fallback) => _settings.TryGetValue(key, out object value) ? (T)value : fallback;
