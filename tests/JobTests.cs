@@ -200,6 +200,8 @@ public sealed class JobTests : ModTest
         Run("hit Arm_Lower_Left 40", "echo 2", "frames 12");
         Assert.True(Hidden(HumanBodyBones.LeftLowerArm, two));
         Assert.NotEmpty(ObjectsUnder("Ralnoza_WoundMark", two));
+        Quaternion bent = two.Avatar.animator.GetBoneTransform(HumanBodyBones.LeftUpperArm).localRotation;
+        Assert.InRange(Quaternion.Angle(Quaternion.identity, bent), 21f, 23f);
 
         Run("hitplayer 2 Leg_Lower_Right 40", "echo 3", "frames 12");
         Assert.True(Hidden(HumanBodyBones.RightLowerLeg, two));

@@ -96,6 +96,12 @@ namespace UnityEngine
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
+        internal Quaternion Normalized()
+        {
+            float n = MathF.Sqrt(Dot(this, this));
+            return n > 1e-6f ? new Quaternion(x / n, y / n, z / n, w / n) : identity;
+        }
+
         public static Quaternion Inverse(Quaternion q)
         {
             float n = Dot(q, q);
@@ -177,9 +183,7 @@ namespace UnityEngine
                 wa = MathF.Sin((1f - t) * theta) / sin;
                 wb = MathF.Sin(t * theta) / sin;
             }
-            var q = new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-            float n = MathF.Sqrt(Dot(q, q));
-            return new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
+            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).Normalized();
         }
 
         public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";

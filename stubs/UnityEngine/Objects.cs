@@ -164,7 +164,10 @@ namespace UnityEngine
         private Transform _parent;
 
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        private Quaternion _localRotation = Quaternion.identity;
+
+        /// <summary>Stored normalized, as Unity stores it, so rounding never builds up.</summary>
+        public Quaternion localRotation { get => _localRotation; set => _localRotation = value.Normalized(); }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
