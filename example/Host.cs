@@ -31,7 +31,8 @@ public static class Host
     private static MelonMod _mod;
     private static int _printedSounds;
     private static int _printedMessages;
-    private static int _echoedMessages;
+    /// <summary>How many of the sent messages an echo has handed back already.</summary>
+    internal static int EchoedMessages;
 
     /// <summary>Loads the mod and builds the scene once per process, as the game starts once.</summary>
     public static void Start()
@@ -227,9 +228,9 @@ public static class Host
     private static void Echo(byte id)
     {
         int end = MessageRelay.Sent.Count;
-        for (; _echoedMessages < end; _echoedMessages++)
+        for (; EchoedMessages < end; EchoedMessages++)
         {
-            RelayedMessage message = MessageRelay.Sent[_echoedMessages];
+            RelayedMessage message = MessageRelay.Sent[EchoedMessages];
             MessageRelay.Receive(id, message.Tag, message.Data);
         }
     }

@@ -61,6 +61,9 @@ public sealed class JobTests : ModTest
         Wait(1.5f);
         Assert.Equal(3000f, Spring("RightUpperLeg"));
         Assert.Equal(1800f, Spring("LeftUpperArm"));
+
+        Run("hit Arm_Upper_Left 30", "frames 1", "heal", "frames 1");
+        Assert.Equal(1800f, Spring("LeftUpperArm"));
     }
 
     [Fact]
@@ -73,6 +76,7 @@ public sealed class JobTests : ModTest
         Assert.True(Hidden(HumanBodyBones.LeftLowerArm));
         Assert.Contains(SoundsSince(sounds), s => s.Clip == "RalnoZa_LimbLoss");
         Assert.NotEmpty(Objects("Ralnoza_RedStumpGore"));
+        Assert.NotEmpty(Objects("Ralnoza_GroundBloodDrop"));
 
         Wait(11f);
         Assert.True(Hidden(HumanBodyBones.LeftLowerArm));

@@ -17,7 +17,8 @@ namespace Ralnoza.Tests;
 
 /// <summary>
 /// The mod is loaded once per process by the example host, into a working folder whose preferences
-/// file was edited by hand beforehand. Each test starts from a clean state: players gone, menu values
+/// file was edited by hand beforehand. Each test starts from a clean state: players gone, earlier
+/// messages out of the echo, menu values
 /// as loaded, the mod switched off and on, the local player resurrected and the level unloaded.
 /// </summary>
 public abstract class ModTest
@@ -47,6 +48,7 @@ public abstract class ModTest
         foreach (byte id in Scene.Remote.Keys.ToList()) Host.Leave(id);
         NetworkPlayerManager.RemovePlayer(PlayerIDManager.LocalSmallID);
         NetworkInfo.HasServer = false;
+        Host.EchoedMessages = MessageRelay.Sent.Count;
         Scene.Npc.curr_Health = Scene.Npc.max_Health;
         Scene.Local.RightHand.m_CurrentAttachedGO = Scene.Local.Gun.gameObject;
         foreach (var (element, value) in LoadedMenu)

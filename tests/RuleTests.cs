@@ -146,6 +146,18 @@ public sealed class RuleTests : ModTest
     }
 
     [Fact]
+    public void RemoteWoundFadesWhenItsOwnerRegenerates()
+    {
+        PlayerBody two = Join(2);
+        Run("hit Torso 20", "echo 2", "frames 2");
+        Assert.Single(ObjectsUnder("Ralnoza_WoundMark", two));
+
+        Run("heal 10", "frames 1", "echo 2");
+        Wait(3f);
+        Assert.Empty(ObjectsUnder("Ralnoza_WoundMark", two));
+    }
+
+    [Fact]
     public void BoneSpurRollsNeverAtZeroAlwaysAtHundredAndAlikeForOneId()
     {
         Menu("Chance of bone protruding from a lost part (%)", 0);
