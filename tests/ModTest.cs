@@ -18,8 +18,8 @@ namespace Ralnoza.Tests;
 /// <summary>
 /// The mod is loaded once per process by the example host, into a working folder whose preferences
 /// file was edited by hand beforehand. Each test starts from a clean state: players gone, earlier
-/// messages out of the echo, menu values
-/// as loaded, the mod switched off and on, the local player resurrected and the level unloaded.
+/// messages out of the echo, menu values as loaded, the mod switched off and on, the local player
+/// resurrected and the level unloaded.
 /// </summary>
 public abstract class ModTest
 {
