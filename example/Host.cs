@@ -307,8 +307,9 @@ public static class Host
             Rigidbody chest = body.Rig.physicsRig.torso.rbNeck;
             if (chest.velocity != Vector3.zero) text.AppendLine($"  chest impulse {chest.velocity * chest.mass}");
         }
-        GameObject[] modObjects = UnityEngine.Object.FindObjectsOfType<Transform>()
-            .Select(t => t.gameObject).Where(IsModObject).Where(g => g.transform.parent == null || !IsModObject(g.transform.parent.gameObject)).ToArray();
+        GameObject[] scene = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).ToArray();
+        GameObject Named(string name) => scene.FirstOrDefault(g => g.name == name);
+        GameObject[] modObjects = scene.Where(IsModObject).Where(g => g.transform.parent == null || !IsModObject(g.transform.parent.gameObject)).ToArray();
         foreach (GameObject g in modObjects)
             text.AppendLine($"object {g.name} under {(g.transform.parent != null ? g.transform.parent.name : "scene")} at {g.transform.position}");
         ParticleSystem blood = UnityEngine.Object.FindObjectsOfType<ParticleSystem>().FirstOrDefault(p => p.name == "Ralnoza_BloodEmitter");
@@ -331,9 +332,6 @@ public static class Host
     }
 
     private static bool IsModObject(GameObject g) => g.name.StartsWith("ralnoza", StringComparison.OrdinalIgnoreCase);
-
-    private static GameObject Named(string name)
-        => UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
 
     private static string MarkedPlayer(GameObject marker, List<PlayerBody> bodies)
     {

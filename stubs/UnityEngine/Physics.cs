@@ -96,7 +96,6 @@ namespace UnityEngine
                 if (near > enter)
                 {
                     enter = near;
-                    normal = Vector3.zero;
                     float sign = -Math.Sign(ds[axis]);
                     normal = axis == 0 ? new Vector3(sign, 0f, 0f) : axis == 1 ? new Vector3(0f, sign, 0f) : new Vector3(0f, 0f, sign);
                 }
