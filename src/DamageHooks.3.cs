@@ -438,7 +438,8 @@ internal static partial class DamageHooks
     private static void ApplyPartHide(global::Il2CppSLZ.VRMK.Avatar? avatar, PlayerDamageReceiver.BodyPart part, PartInjury injury)
     {
         // Restore before re-hiding so a bone already at zero scale is never recorded as its
-        // original scale, and so ScaledBones does not collect duplicate entries.
+        // original scale, and so ScaledBones does not collect duplicate entries. A bone that
+        // another part already hides takes that part's recorded scale.
         RestoreScaledBones(injury);
 
         if (avatar == null || avatar.animator == null)
@@ -461,7 +462,7 @@ internal static partial class DamageHooks
                 injury.ScaledBones.Add(new BoneScaleState
                 {
                     Bone = bone,
-                    OriginalScale = bone.localScale
+                    OriginalScale = FindScaledBone(bone, injury)?.OriginalScale ?? bone.localScale
                 });
 
                 bone.localScale = Vector3.zero;
@@ -475,15 +476,35 @@ internal static partial class DamageHooks
         }
     }
 
+    /// <summary>
+    /// Bones that another part still hides are left to that part: they stay at zero, through
+    /// either part's snap, until the last part holding them is restored.
+    /// </summary>
     private static void RestoreScaledBones(PartInjury injury)
     {
         foreach (BoneScaleState scaleState in injury.ScaledBones)
         {
-            if (scaleState.Bone != null)
+            if (scaleState.Bone != null && FindScaledBone(scaleState.Bone, injury) == null)
                 scaleState.Bone.localScale = scaleState.OriginalScale;
         }
 
         injury.ScaledBones.Clear();
+    }
+
+    private static BoneScaleState? FindScaledBone(Transform bone, PartInjury except)
+    {
+        foreach (PartInjury other in PartInjuries.Values)
+        {
+            if (other == except)
+                continue;
+            foreach (BoneScaleState scaleState in other.ScaledBones)
+            {
+                if (scaleState.Bone == bone)
+                    return scaleState;
+            }
+        }
+
+        return null;
     }
 
     private static void StartPartSnap(PartInjury injury)
@@ -492,7 +513,7 @@ internal static partial class DamageHooks
         injury.HideAnimationEndsAt = Time.time + 0.16f;
         foreach (BoneScaleState scaleState in injury.ScaledBones)
         {
-            if (scaleState.Bone != null)
+            if (scaleState.Bone != null && FindScaledBone(scaleState.Bone, injury) == null)
                 scaleState.Bone.localScale = scaleState.OriginalScale * 1.18f;
         }
     }
@@ -511,7 +532,7 @@ internal static partial class DamageHooks
         float scale = Mathf.Lerp(1.18f, 0f, normalized);
         foreach (BoneScaleState scaleState in injury.ScaledBones)
         {
-            if (scaleState.Bone != null)
+            if (scaleState.Bone != null && FindScaledBone(scaleState.Bone, injury) == null)
                 scaleState.Bone.localScale = scaleState.OriginalScale * scale;
         }
     }

@@ -57,6 +57,23 @@ public sealed class RuleTests : ModTest
     }
 
     [Fact]
+    public void BonesHiddenByASectionAndItsCoreComeBackWhicheverWasLostFirst()
+    {
+        Menu("Restore at full health", false);
+        Run("hit Arm_Lower_Left 40", "frames 20", "hit Torso 70", "frames 1");
+        Assert.True(Hidden(HumanBodyBones.LeftLowerArm));
+        Run("resurrect", "frames 1");
+        Assert.Equal(Vector3.one, Scale(HumanBodyBones.LeftLowerArm));
+        Run("hit Hip 70", "frames 20", "hit Leg_Lower_Right 40", "frames 20", "unload");
+        Assert.Equal(Vector3.one, Scale(HumanBodyBones.RightLowerLeg));
+
+        Run("hit Hip 70", "frames 20", "hit Leg_Lower_Right 40");
+        Wait(10.5f);
+        Assert.Equal(Vector3.one, Scale(HumanBodyBones.RightUpperLeg));
+        Assert.True(Hidden(HumanBodyBones.RightLowerLeg));
+    }
+
+    [Fact]
     public void HandHitTakesTheFingerNearestTheHit()
     {
         Run("hit Hand_Left 10 -0.79 1.45 0.09", "frames 12");
