@@ -432,7 +432,7 @@ namespace Ralnoza
 
             // A synthetic wound is skipped when a recent real wound already sits
             // at nearly the same spot; a real wound replaces recent synthetic
-            // wounds nearby, so no effect appears twice.
+            // wounds nearby, other than the one with its own id, so no effect appears twice.
             if (syntheticDamageHit)
             {
                 for (int i = 0; i < RemoteWounds.Count; i++)
@@ -452,7 +452,7 @@ namespace Ralnoza
                 for (int i = RemoteWounds.Count - 1; i >= 0; i--)
                 {
                     Wound existing = RemoteWounds[i];
-                    if (existing.OwnerId != ownerId || !existing.SyntheticDamageHit) continue;
+                    if (existing == wound || existing.OwnerId != ownerId || !existing.SyntheticDamageHit) continue;
                     if (existing.HasStumpGore != hasStumpGore || existing.SmallStumpGore != smallStumpGore) continue;
                     if (Time.time - existing.CreatedAt > 0.45f || !IsNearbyMatchingWound(existing, boneId, localPosition)) continue;
                     DestroyWoundVisuals(existing);

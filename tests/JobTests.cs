@@ -209,6 +209,13 @@ public sealed class JobTests : ModTest
 
         Run("hitplayer 2 Leg_Lower_Right 40", "echo 3", "frames 12");
         Assert.True(Hidden(HumanBodyBones.RightLowerLeg, two));
+
+        // Player 2's own update for the wound that player 3's hit made there keeps that wound.
+        int marks = ObjectsUnder("Ralnoza_WoundMark", two).Length;
+        Deliver(3, Kind.DamageHit, (byte)2, 1000u, (byte)PlayerDamageReceiver.BodyPart.Torso, 10f, (int)HumanBodyBones.Chest, Vector3.zero, Vector3.forward);
+        Deliver(2, Kind.Wound, 1000u ^ (3u << 24), (int)HumanBodyBones.Chest, Vector3.zero, Vector3.forward, 2f, 5f, false);
+        Run("frames 1");
+        Assert.Equal(marks + 1, ObjectsUnder("Ralnoza_WoundMark", two).Length);
     }
 
     [Fact]
