@@ -178,8 +178,8 @@ internal static partial class DamageHooks
             }
 
             // Physics-rig joints are captured only when no puppet muscles were found, so one limb
-            // never has both kinds of override.
-            if (cached.Muscles.Count == 0) CapturePhysicsRigJoints(rig, group, cached);
+            // never has both kinds of override, and then they are the ones weakened.
+            if (cached.Muscles.Count == 0) { cached.UsesPhysicsRigJoints = true; CapturePhysicsRigJoints(rig, group, cached); }
             if (cached.Muscles.Count == 0 && cached.Joints.Count == 0)
             {
                 // The warning is throttled to once per 5 s of unscaled time. Nothing is cached, so

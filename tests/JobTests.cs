@@ -5,6 +5,7 @@ using BoneLib;
 using BoneLib.BoneMenu;
 using HarmonyLib;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.PuppetMasta;
 using LabFusion.Network;
 using MelonLoader;
 using Ralnoza.Example;
@@ -64,6 +65,13 @@ public sealed class JobTests : ModTest
 
         Run("hit Arm_Upper_Left 30", "frames 1", "heal", "frames 1");
         Assert.Equal(1800f, Spring("LeftUpperArm"));
+
+        // A puppet on the avatar with no muscle for the limb leaves the physics-rig joints to weaken.
+        var puppet = Scene.Local.Avatar.gameObject.AddComponent<PuppetMaster>();
+        puppet.targetAnimator = Scene.Local.Avatar.animator;
+        Run("hit Leg_Upper_Right 30", "frames 1");
+        UnityEngine.Object.Destroy(puppet);
+        Assert.Equal(0f, Spring("RightUpperLeg"));
     }
 
     [Fact]
