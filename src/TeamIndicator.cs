@@ -185,10 +185,6 @@ internal static class TeamIndicator
             {
                 stale.Add(item.Key);
             }
-            else
-            {
-                item.Value.Rig = rig;
-            }
         }
         foreach (var id in stale)
         {
