@@ -44,9 +44,8 @@ internal static partial class DamageHooks
             surface.transform.localPosition = wound.LocalPosition + BloodMarkScale.LocalOffsetForWorldDistance(wound.Anchor, outward, 0.003f);
             surface.transform.localRotation = Quaternion.LookRotation(outward) * Quaternion.Euler(0f, 0f, rotation);
             float diameter = wound.SmallStumpGore ? 0.009f : 0.028f;
-            // Head, chest, upper chest and bone id 0 (HumanBodyBones.Hips) get the larger 0.038
-            // disc.
-            if (!wound.SmallStumpGore && (wound.FusionBoneId == (int)HumanBodyBones.Head || wound.FusionBoneId == (int)HumanBodyBones.Chest || wound.FusionBoneId == (int)HumanBodyBones.UpperChest || wound.FusionBoneId == 0)) diameter = 0.038f;
+            // Head, chest, upper chest and hips get the larger 0.038 disc.
+            if (!wound.SmallStumpGore && (wound.FusionBoneId == (int)HumanBodyBones.Head || wound.FusionBoneId == (int)HumanBodyBones.Chest || wound.FusionBoneId == (int)HumanBodyBones.UpperChest || wound.FusionBoneId == (int)HumanBodyBones.Hips)) diameter = 0.038f;
             // Height is a fraction of the width, e.g. 0.028 wide gives 0.028 × 0.82 ≈ 0.023 tall.
             surface.transform.localScale = BloodMarkScale.ToLocal3DScale(surface.transform, new Vector3(diameter, diameter * (wound.SmallStumpGore ? 0.72f : 0.82f), diameter));
             MeshFilter filter = surface.AddComponent<MeshFilter>();
@@ -483,8 +482,8 @@ internal static partial class DamageHooks
         // removing a wound.
         foreach (KeyValuePair<PlayerDamageReceiver.BodyPart, PartInjury> pair in PartInjuries) if (pair.Value.Hidden) BroadcastPartBoneState(pair.Key, true, Mathf.Max(0.1f, pair.Value.ExpiresAt - Time.time));
         foreach (KeyValuePair<HumanBodyBones, DigitInjury> pair in DigitInjuries) if (pair.Value.Hidden) FusionLimbSync.BroadcastBoneState((int)pair.Key, true, Mathf.Max(0.1f, pair.Value.ExpiresAt - Time.time));
-        // The head uses the expiry of Injuries[5].
-        if (_headHidden) FusionLimbSync.BroadcastBoneState((int)HumanBodyBones.Head, true, Mathf.Max(0.1f, Injuries[5].ExpiresAt - Time.time));
+        // The head uses the expiry of its limb injury.
+        if (_headHidden) FusionLimbSync.BroadcastBoneState((int)HumanBodyBones.Head, true, Mathf.Max(0.1f, Injuries[(int)LimbGroup.Head].ExpiresAt - Time.time));
         foreach (Wound wound in Wounds)
         {
             // Unsynced or already expired wounds are not sent.

@@ -60,7 +60,7 @@ internal static partial class DamageHooks
                 // happen only if the head was actually hidden.
                 if (!wasBroken) AudioFeedback.EmitBoneSnap(GetLimbSoundPosition(rig, group));
                 if (visibleLoss) AudioFeedback.EmitLimbLoss(GetLimbSoundPosition(rig, group));
-                if (visibleLoss) FusionLimbSync.BroadcastBoneState(10, true, RalnozaMod.InjuryDuration);
+                if (visibleLoss) FusionLimbSync.BroadcastBoneState((int)HumanBodyBones.Head, true, RalnozaMod.InjuryDuration);
                 // Detached only ever latches on here. The method reports true once the threshold
                 // is reached, even if the head stayed visible.
                 injury.Detached |= visibleLoss; return true;
@@ -558,7 +558,7 @@ internal static partial class DamageHooks
         if (ownerId == PlayerIDManager.LocalSmallID) return;
         // Only the low 29 bits of the id are compared, so higher bits in the received id do not
         // prevent a match.
-        woundId &= 0x1FFFFFFFu;
+        woundId &= ~WoundWireFlags;
         Wound wound = RemoteWounds.Find(candidate =>
             candidate.OwnerId == ownerId && candidate.WoundId == woundId);
         if (wound == null) return;

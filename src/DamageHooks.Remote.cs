@@ -278,7 +278,7 @@ namespace Ralnoza
         {
             // Bone ids must fall in the HumanBodyBones range below LastBone (55). Our own state is
             // never applied to ourselves.
-            if (ownerId == PlayerIDManager.LocalSmallID || boneId < 0 || boneId >= 55) return;
+            if (ownerId == PlayerIDManager.LocalSmallID || boneId < 0 || boneId >= (int)HumanBodyBones.LastBone) return;
             int key = ownerId * 128 + boneId;
             if (!hidden)
             {
@@ -305,7 +305,7 @@ namespace Ralnoza
             {
                 // Only groups 0–3 are cast to LimbGroup, so other group ids never reach
                 // GetLimbRootPart.
-                if (limb.OwnerId == ownerId && limb.GroupId <= 3 && (int)GetHideBone(GetLimbRootPart((LimbGroup)limb.GroupId)) == boneId)
+                if (limb.OwnerId == ownerId && limb.GroupId <= (byte)LimbGroup.RightLeg && (int)GetHideBone(GetLimbRootPart((LimbGroup)limb.GroupId)) == boneId)
                     RestoreRemoteLimbVisual(limb);
             }
         }
@@ -418,7 +418,7 @@ namespace Ralnoza
             bool hasBoneSpur = (woundId & BoneSpurWoundFlag) != 0u;
             bool hasStumpGore = (woundId & StumpGoreWoundFlag) != 0u;
             bool smallStumpGore = (woundId & SmallStumpGoreWoundFlag) != 0u;
-            woundId &= ~(BoneSpurWoundFlag | StumpGoreWoundFlag | SmallStumpGoreWoundFlag);
+            woundId &= ~WoundWireFlags;
             Wound wound = RemoteWounds.Find(w => w.OwnerId == ownerId && w.WoundId == woundId);
             if (remove)
             {
@@ -603,7 +603,7 @@ namespace Ralnoza
             // The avatar root is the fallback anchor when the bone id is out of range or the bone
             // is absent.
             wound.Anchor = avatar.transform;
-            if (wound.FusionBoneId >= 0 && wound.FusionBoneId < 55 && avatar.animator != null)
+            if (wound.FusionBoneId >= 0 && wound.FusionBoneId < (int)HumanBodyBones.LastBone && avatar.animator != null)
             {
                 try
                 {

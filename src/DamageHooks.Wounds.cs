@@ -27,9 +27,9 @@ namespace Ralnoza
             bool catastrophic)
         {
             // A severed head is concealed and bleeds from the neck instead.
-            if (receiver.bodyPart == PlayerDamageReceiver.BodyPart.Head && RalnozaMod.HideHeadOnSevere && Injuries[5].Broken)
+            if (receiver.bodyPart == PlayerDamageReceiver.BodyPart.Head && RalnozaMod.HideHeadOnSevere && Injuries[(int)LimbGroup.Head].Broken)
             {
-                AddNeckWound(rig, Injuries[5].ExpiresAt);
+                AddNeckWound(rig, Injuries[(int)LimbGroup.Head].ExpiresAt);
                 return;
             }
 
@@ -115,7 +115,7 @@ namespace Ralnoza
             if (animator == null)
             {
                 selected = avatar != null ? avatar.transform : null;
-                return 55;
+                return (int)HumanBodyBones.LastBone;
             }
 
             Transform sourceBone = null;
@@ -654,7 +654,7 @@ namespace Ralnoza
                 GroundBloodDrops.Add(new GroundBloodDrop
                 {
                     Object = drop,
-                    ExpiresAt = Time.time + 8f
+                    ExpiresAt = Time.time + GroundBloodDropLifetime
                 });
             }
             catch (Exception error)

@@ -51,7 +51,7 @@ internal static partial class DamageHooks
 
     /// <summary>
     /// The top three bits of a wound id carry visual markers and are sent along with the id. Plain
-    /// ids must keep them clear, as the 0x1fffffff mask on remote ids does.
+    /// ids must keep them clear, as the ~WoundWireFlags mask on remote ids does.
     /// </summary>
     internal const uint BoneSpurWoundFlag = 0x80000000u;
     internal const uint StumpGoreWoundFlag = 0x40000000u;
@@ -178,9 +178,9 @@ internal static partial class DamageHooks
             // stumps/injuries can appear precisely on the remote Avatar too.
             if (IsHandPart(hitPart) && TryFindClosestRemoteFinger(avatar, hitPart, hitPoint, out HumanBodyBones remoteFinger))
                 boneId = (int)remoteFinger;
-            // 55 is HumanBodyBones.LastBone. The LastBone sentinel and other out-of-range ids fall
+            // The LastBone sentinel and other out-of-range ids fall
             // back to the avatar or rig transform below.
-            Transform avatarBone = avatar != null && avatar.animator != null && boneId >= 0 && boneId < 55
+            Transform avatarBone = avatar != null && avatar.animator != null && boneId >= 0 && boneId < (int)HumanBodyBones.LastBone
                 ? avatar.animator.GetBoneTransform((HumanBodyBones)boneId)
                 : null;
 
@@ -377,9 +377,9 @@ internal static partial class DamageHooks
             // Cue position fallback runs stump point, then the hit bone, then the limb cue point.
             // Out-of-range bone ids use the chest.
             Vector3 remoteCuePos = stumpGore ? wireWorldPosition
-                : (TryGetRemoteBonePosition(targetOwnerId, boneId >= 0 && boneId < 55 ? (HumanBodyBones)boneId : HumanBodyBones.Chest, out Vector3 remoteBonePos)
+                : (TryGetRemoteBonePosition(targetOwnerId, boneId >= 0 && boneId < (int)HumanBodyBones.LastBone ? (HumanBodyBones)boneId : HumanBodyBones.Chest, out Vector3 remoteBonePos)
                 ? remoteBonePos : GetRemoteLimbCuePosition(targetOwnerId, remoteGroup));
-            AudioFeedback.PlayRemoteVisualCue(2, remoteCuePos);
+            AudioFeedback.PlayRemoteVisualCue(AudioFeedback.LimbLossCue, remoteCuePos);
         }
         // Stumps use a fixed severity of 8. Otherwise severity is 1 + damage/15, clamped to 1..4:
         // damage 30 gives 3, and damage 60 or more gives 4.
@@ -388,7 +388,7 @@ internal static partial class DamageHooks
         // Low 29 bits only, so the three wound flag bits stay free for the stump markers set
         // below. For example, event 0x10 from owner 2 gives 0x02000010, which the mask leaves
         // unchanged.
-        uint remoteWoundId = (eventId ^ ((uint)sourceOwnerId << 24)) & 0x1fffffffu;
+        uint remoteWoundId = (eventId ^ ((uint)sourceOwnerId << 24)) & ~WoundWireFlags;
         if (stumpGore) remoteWoundId |= StumpGoreWoundFlag;
         if (stumpGore && remoteCue) remoteWoundId |= SmallStumpGoreWoundFlag;
         ReceiveNetworkWound(targetOwnerId, remoteWoundId, boneId, localPosition, localNormal,
@@ -670,8 +670,8 @@ internal static partial class DamageHooks
         // Cues fire only when the broken or detached bit turns on, so repeated or refreshed states
         // do not replay them.
         if ((injury.State & 2) != 0 && (old & 2) == 0)
-            AudioFeedback.PlayRemoteVisualCue(1, GetRemoteLimbCuePosition(ownerId, (LimbGroup)groupId));
+            AudioFeedback.PlayRemoteVisualCue(AudioFeedback.BoneSnapCue, GetRemoteLimbCuePosition(ownerId, (LimbGroup)groupId));
         if ((injury.State & 4) != 0 && (old & 4) == 0)
-            AudioFeedback.PlayRemoteVisualCue(2, GetRemoteLimbCuePosition(ownerId, (LimbGroup)groupId));
+            AudioFeedback.PlayRemoteVisualCue(AudioFeedback.LimbLossCue, GetRemoteLimbCuePosition(ownerId, (LimbGroup)groupId));
     }
 }
