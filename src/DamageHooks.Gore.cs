@@ -67,10 +67,9 @@ internal static partial class DamageHooks
     private static Mesh GetStumpGoreMesh()
     {
         if (_stumpGoreMesh != null) return _stumpGoreMesh;
-        Mesh mesh = new Mesh();
-        mesh.name = "Ralnoza_RaggedStumpSurfaceMesh";
         // The mesh is cached before it is filled, and the later calls return it.
-        _stumpGoreMesh = mesh;
+        _stumpGoreMesh = new Mesh();
+        _stumpGoreMesh.name = "Ralnoza_RaggedStumpSurfaceMesh";
 
         // 73 vertices: three rings of 24 (outer, middle, inner) plus one center point at index 72.
         Vector3[] vertices = new Vector3[73];
@@ -204,9 +203,8 @@ internal static partial class DamageHooks
     private static Mesh GetBoneSpurMesh()
     {
         if (_boneSpurMesh != null) return _boneSpurMesh;
-        Mesh mesh = new Mesh();
-        mesh.name = "Ralnoza_BoneSpurMesh";
-        _boneSpurMesh = mesh;
+        _boneSpurMesh = new Mesh();
+        _boneSpurMesh.name = "Ralnoza_BoneSpurMesh";
 
         // 26 vertices: three rings of 8, the tip at 24 and the root at 25.
         Vector3[] vertices = new Vector3[26];

@@ -222,7 +222,7 @@ internal static partial class DamageHooks
             }
         }
 
-        if (cached.UsesPhysicsRigJoints) ApplyPhysicsRigJointWeight(cached, broken ? 0f : 0.82f);
+        if (cached.UsesPhysicsRigJoints) ApplyPhysicsRigJointWeight(cached, weight);
     }
 
     #region Physics-rig limb support

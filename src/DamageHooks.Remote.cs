@@ -79,8 +79,11 @@ namespace Ralnoza
                 // Without the LateUpdate postfix the pose is applied from this tick instead, so it
                 // still shows, though animation may overwrite it later in the frame.
                 if (!_remoteAvatarLateUpdatePatched && rig != null && rig.avatar != null) UpdateRemoteLimbPose(remote, rig.avatar);
-                if (remote.State == 0 && Time.time >= remote.ExpiresAt) staleKeys ??= new List<int>();
-                if (remote.State == 0 && Time.time >= remote.ExpiresAt) staleKeys.Add(pair.Key);
+                if (remote.State == 0 && Time.time >= remote.ExpiresAt)
+                {
+                    staleKeys ??= new List<int>();
+                    staleKeys.Add(pair.Key);
+                }
             }
             if (staleKeys != null)
             {
@@ -95,7 +98,6 @@ namespace Ralnoza
             TickRemoteWounds();
             PruneRemoteDamageDoses(RemotePartDamage);
             PruneRemoteDamageDoses(RemoteLimbDamage);
-            PruneRemoteDamageDoses(RemoteDigitDamage);
             PruneRemoteDamageDoses(RemoteDigitDamage);
         }
 
@@ -296,9 +298,9 @@ namespace Ralnoza
             // A negative duration means it never expires. Otherwise it lasts at least 0.1 s.
             injury.ExpiresAt = remainingSeconds < 0f
                 ? float.PositiveInfinity
-                : UnityEngine.Time.time + UnityEngine.Mathf.Max(0.1f, remainingSeconds);
+                : Time.time + Mathf.Max(0.1f, remainingSeconds);
             // Start of the 0.16 s shrink played in UpdateRemoteBoneVisual.
-            injury.AnimationEndsAt = UnityEngine.Time.time + 0.16f;
+            injury.AnimationEndsAt = Time.time + 0.16f;
 
             // A hidden bone takes over from a detached-limb visual on the same bone.
             foreach (RemoteLimbInjury limb in RemoteInjuries.Values)
@@ -319,10 +321,10 @@ namespace Ralnoza
                 RemoteBoneInjury injury = pair.Value;
                 // Expiry un-hides the bone and keeps the entry 0.1 s, so the next update restores
                 // scale and head meshes.
-                if (injury.Hidden && !float.IsPositiveInfinity(injury.ExpiresAt) && UnityEngine.Time.time >= injury.ExpiresAt)
+                if (injury.Hidden && !float.IsPositiveInfinity(injury.ExpiresAt) && Time.time >= injury.ExpiresAt)
                 {
                     injury.Hidden = false;
-                    injury.ExpiresAt = UnityEngine.Time.time + 0.1f;
+                    injury.ExpiresAt = Time.time + 0.1f;
                 }
 
                 if (!NetworkPlayerManager.TryGetPlayer(injury.OwnerId, out NetworkPlayer player) || player == null)
@@ -334,7 +336,7 @@ namespace Ralnoza
                 }
                 RigManager rig = player.RigRefs != null ? player.RigRefs.RigManager : null;
                 UpdateRemoteBoneVisual(injury, rig != null ? rig.avatar : null);
-                if (!injury.Hidden && UnityEngine.Time.time >= injury.ExpiresAt)
+                if (!injury.Hidden && Time.time >= injury.ExpiresAt)
                 {
                     stale ??= new List<int>();
                     stale.Add(pair.Key);
@@ -466,8 +468,7 @@ namespace Ralnoza
                 // goes first.
                 if (RemoteWounds.Count >= 64)
                 {
-                    Wound old = RemoteWounds[0];
-                    DestroyWoundVisuals(old);
+                    DestroyWoundVisuals(RemoteWounds[0]);
                     RemoteWounds.RemoveAt(0);
                 }
                 wound = new Wound { OwnerId = ownerId, WoundId = woundId, NextBleedAt = Time.time, CreatedAt = Time.time, SyntheticDamageHit = syntheticDamageHit };
@@ -631,7 +632,7 @@ namespace Ralnoza
             if (!stump) return point;
             Vector3 normal = anchor.TransformDirection(localNormal);
             // Stump marks sit 5 mm out along the normal.
-            if (normal.sqrMagnitude > 0.001f) point += normal.normalized * 0.005f; // lift stump marks slightly off the surface
+            if (normal.sqrMagnitude > 0.001f) point += normal.normalized * 0.005f;
             return point;
         }
     }

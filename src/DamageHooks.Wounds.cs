@@ -150,7 +150,6 @@ namespace Ralnoza
             // With no resolvable source bone, the raw hit point is the reference.
             Vector3 benchmark = sourceBone != null ? sourceBone.position : point;
 
-            var fusionAnimator = animator;
             float bestDistance = float.MaxValue;
             // Stays LastBone when the animator yields no bones; the avatar root then becomes the
             // selected transform.
@@ -164,7 +163,7 @@ namespace Ralnoza
                 Transform candidate;
                 try
                 {
-                    candidate = fusionAnimator.GetBoneTransform((HumanBodyBones)i);
+                    candidate = animator.GetBoneTransform((HumanBodyBones)i);
                 }
                 catch
                 {

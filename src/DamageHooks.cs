@@ -279,7 +279,6 @@ internal static partial class DamageHooks
         // partId is a byte, so owner*256+part is unique per owner and part.
         RemoteDamageDose partDose = AddRemoteDose(RemotePartDamage, targetOwnerId * 256 + partId, damage);
         RemoteDamageDose limbDose = AddRemoteDose(RemoteLimbDamage, targetOwnerId * 8 + (int)remoteGroup, damage);
-        float now = Time.time;
         bool hide = false;
         bool remoteCue = false;
         bool hideAppliedNow = false;

@@ -243,7 +243,7 @@ namespace Ralnoza
 
         private static void SetupMenu()
         {
-            BoneLib.BoneMenu.Page page = Page.Root.CreatePage(CategoryName, Color.cyan);
+            Page page = Page.Root.CreatePage(CategoryName, Color.cyan);
             // Falls back to showing off if the entry is somehow missing, instead of throwing like
             // the other menu items.
             page.CreateBool("Enabled", Color.white, _enabled?.Value ?? false, SetEnabled);

@@ -244,12 +244,11 @@ internal static class TeamIndicator
                 {
                     return null;
                 }
-                var material = new Material(shader);
-                material.name = "RalnoZa_TeammateMarkerMaterial";
+                _material = new Material(shader);
+                _material.name = "RalnoZa_TeammateMarkerMaterial";
                 // Queue 5001 sorts after the 4000 overlay queue, and ZTest Always, where the
                 // shader supports it, shows markers through geometry.
-                material.renderQueue = 5001;
-                _material = material;
+                _material.renderQueue = 5001;
                 if (_material.HasProperty("_ZTest"))
                 {
                     _material.SetInt("_ZTest", (int)CompareFunction.Always);

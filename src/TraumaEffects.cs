@@ -157,7 +157,6 @@ internal static class TraumaEffects
         try
         {
             _overlayObject = new GameObject("Ralnoza_DamageVisionOverlay");
-            _overlayObject.name = "Ralnoza_DamageVisionOverlay";
             _overlayCanvas = _overlayObject.AddComponent<Canvas>();
             _overlayCanvas.pixelPerfect = false;
             // An order near the 16-bit maximum draws above canvases with a lower sorting order.
@@ -303,9 +302,7 @@ internal static class TraumaEffects
 
     private static void UpdateHearing(Transform head)
     {
-        bool enabled = RalnozaMod.DamageHearingEffectsEnabled;
-        float activeIntensity = enabled ? _intensity : 0f;
-        if (!enabled || activeIntensity <= 0.005f || RalnozaMod.EarRingVolume <= 0.0001f || head == null)
+        if (!RalnozaMod.DamageHearingEffectsEnabled || _intensity <= 0.005f || RalnozaMod.EarRingVolume <= 0.0001f || head == null)
         {
             if (_ringSource != null && _ringSource.isPlaying)
             {
@@ -325,7 +322,7 @@ internal static class TraumaEffects
         {
             _ringObject.transform.SetParent(head, false);
         }
-        _ringSource.volume = RalnozaMod.EarRingVolume * activeIntensity;
+        _ringSource.volume = RalnozaMod.EarRingVolume * _intensity;
         if (!_ringSource.isPlaying)
         {
             _ringSource.Play();
