@@ -261,8 +261,8 @@ namespace Ralnoza
                 float confirm = Mathf.Max(0f, t - 0.075f);
                 float tail = Mathf.Exp(-confirm * 19f) * Mathf.Clamp01(confirm * 80f);
                 float body = Mathf.Sin(2f * Mathf.PI * (148f - 34f * t) * t) * hit * 0.34f;
-                float lock_ = Mathf.Sin(2f * Mathf.PI * 640f * confirm) * tail * 0.22f;
-                buffer[i] = Mathf.Clamp((body + lock_) * 0.8f, -0.6f, 0.6f);
+                float lockTone = Mathf.Sin(2f * Mathf.PI * 640f * confirm) * tail * 0.22f;
+                buffer[i] = Mathf.Clamp((body + lockTone) * 0.8f, -0.6f, 0.6f);
             }
             return buffer;
         }

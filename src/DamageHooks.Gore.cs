@@ -431,12 +431,12 @@ internal static partial class DamageHooks
     private static void ResetInjuries(bool preserveSeveredBleeds)
     {
         _hasObservedHealth = false;
-        int severedLimbs = 0;
+        int injuredLimbs = 0;
         // Limb flags are captured first because the restore calls and the loop below erase them.
         // Indices 0 to 3 are the ones cast to LimbGroup.
         for (int i = 0; i < 4; i++)
         {
-            if (Injuries[i].Limp || Injuries[i].Broken || Injuries[i].Detached) severedLimbs |= 1 << i;
+            if (Injuries[i].Limp || Injuries[i].Broken || Injuries[i].Detached) injuredLimbs |= 1 << i;
         }
         RestoreAllLimbPhysics();
         RestoreHead();
@@ -468,7 +468,7 @@ internal static partial class DamageHooks
         }
         // Only limbs that had a state before the reset are broadcast, and only after their flags
         // are cleared, so the state sent is the restored one.
-        for (int i = 0; i < 4; i++) if ((severedLimbs & (1 << i)) != 0) BroadcastLimbState((LimbGroup)i);
+        for (int i = 0; i < 4; i++) if ((injuredLimbs & (1 << i)) != 0) BroadcastLimbState((LimbGroup)i);
         PartInjuries.Clear();
     }
 

@@ -123,10 +123,10 @@ namespace Ralnoza
             {
                 if (sourceDigit.HasValue)
                 {
-                    var boneAtDigit = animator.GetBoneTransform(sourceDigit.Value);
+                    var digitBone = animator.GetBoneTransform(sourceDigit.Value);
                     // A digit wound measures from the digit's parent joint, or from the digit
                     // itself when it has no parent.
-                    sourceBone = boneAtDigit != null && boneAtDigit.parent != null ? boneAtDigit.parent : boneAtDigit;
+                    sourceBone = digitBone != null && digitBone.parent != null ? digitBone.parent : digitBone;
                 }
                 else if (sourcePart == PlayerDamageReceiver.BodyPart.Head)
                     sourceBone = animator.GetBoneTransform(HumanBodyBones.Head);
@@ -138,17 +138,17 @@ namespace Ralnoza
                 }
                 else if (sourcePart.HasValue && IsCorePart(sourcePart.Value))
                 {
-                    var boneAtZone = GetCoreStumpBone(avatar, sourcePart.Value);
+                    var coreBone = GetCoreStumpBone(avatar, sourcePart.Value);
                     // On a stump surface the parent of the core stump bone is the reference, or
                     // the bone itself when it has no parent.
-                    sourceBone = stumpSurface && boneAtZone != null && boneAtZone.parent != null ? boneAtZone.parent : boneAtZone;
+                    sourceBone = stumpSurface && coreBone != null && coreBone.parent != null ? coreBone.parent : coreBone;
                 }
             }
             catch
             {
             }
             // With no resolvable source bone, the raw hit point is the reference.
-            Vector3 benchmark = sourceBone != null ? sourceBone.position : point;
+            Vector3 referencePoint = sourceBone != null ? sourceBone.position : point;
 
             float bestDistance = float.MaxValue;
             // Stays LastBone when the animator yields no bones; the avatar root then becomes the
@@ -171,7 +171,7 @@ namespace Ralnoza
                 }
                 if (candidate == null) continue;
 
-                float d = (candidate.position - benchmark).sqrMagnitude;
+                float d = (candidate.position - referencePoint).sqrMagnitude;
                 if (d >= bestDistance) continue;
                 bestDistance = d;
                 selected = candidate;
@@ -252,7 +252,7 @@ namespace Ralnoza
                 fusionBoneId = FindFusionWoundBone(point, sourcePart, sourceDigit, boneProtrusionEligible, out fusionBoneTransform);
             // Synced wounds are parented to the chosen humanoid bone. The local position stored
             // below and the FusionLocalPosition sent to others then share one frame.
-            Transform wrapAnchor = syncToFusion && fusionBoneTransform != null
+            Transform woundAnchor = syncToFusion && fusionBoneTransform != null
                 ? fusionBoneTransform
                 : anchor;
             Vector3 normalized = normal.sqrMagnitude > 0.001f
@@ -267,7 +267,7 @@ namespace Ralnoza
             // emission use the unlifted point.
             GameObject mark = null;
             if (RalnozaMod.WoundMarksEnabled)
-                mark = CreateMark(wrapAnchor, renderPoint, normalized, bleedSeverity);
+                mark = CreateMark(woundAnchor, renderPoint, normalized, bleedSeverity);
 
             uint woundId = ++_nextWoundId;
             // The wound ID and the local player's small ID together identify the wound across
@@ -283,9 +283,9 @@ namespace Ralnoza
                 WoundId = woundId,
                 Mark = mark,
                 MarkRenderer = mark != null ? mark.GetComponent<Renderer>() : null,
-                Anchor = wrapAnchor,
-                LocalPosition = wrapAnchor.InverseTransformPoint(point),
-                LocalNormal = wrapAnchor.InverseTransformDirection(normal).normalized,
+                Anchor = woundAnchor,
+                LocalPosition = woundAnchor.InverseTransformPoint(point),
+                LocalNormal = woundAnchor.InverseTransformDirection(normal).normalized,
                 FusionLocalPosition = fusionBoneTransform != null ? fusionBoneTransform.InverseTransformPoint(point) : Vector3.zero,
                 FusionLocalNormal = fusionBoneTransform != null ? fusionBoneTransform.InverseTransformDirection(normal).normalized : Vector3.up,
                 ExpiresAt = expiresAt >= 0f ? expiresAt : Time.time + RalnozaMod.WoundLifetime,

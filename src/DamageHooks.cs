@@ -124,14 +124,14 @@ internal static partial class DamageHooks
             bool trackingEnabled = RalnozaMod.InjuryStateTrackingEnabled;
             // Whole-limb injury flags for hands are left off here. Hand hits go through digit
             // damage instead.
-            bool remoteDamagedLimb = trackingEnabled && RegisterLimbDamage(rig, group, attack.damage, injuriesEnabled && !IsHandPart(hitLocation));
+            bool catastrophic = trackingEnabled && RegisterLimbDamage(rig, group, attack.damage, injuriesEnabled && !IsHandPart(hitLocation));
             if (injuriesEnabled && RalnozaMod.FingerInjuriesEnabled && IsHandPart(hitLocation))
-                remoteDamagedLimb |= RegisterDigitDamage(rig, __instance, hitLocation, attack);
+                catastrophic |= RegisterDigitDamage(rig, __instance, hitLocation, attack);
             // Parts of a detached limb take no further section damage.
             if (injuriesEnabled && (!IsSyncableLimb(group) || !Injuries[(int)group].Detached))
             {
                 bool removedSection = RegisterPartDamage(rig, hitLocation, attack.damage);
-                remoteDamagedLimb |= removedSection;
+                catastrophic |= removedSection;
                 if (removedSection && ShouldLimpOnSectionLoss(hitLocation) && IsSyncableLimb(group))
                 {
                     Injury injury = Injuries[(int)group];
@@ -146,7 +146,7 @@ internal static partial class DamageHooks
             if (trackingEnabled && IsSyncableLimb(group) && previousLimbState != GetLimbState(group)) BroadcastLimbState(group);
             if (RalnozaMod.LimbDamageLimpPhysicsEnabled && IsSyncableLimb(group) && Injuries[(int)group].Limp)
                 ApplyLimbPhysics(rig, group, Injuries[(int)group].Broken);
-            if (RalnozaMod.BleedingEnabled || RalnozaMod.WoundMarksEnabled) AddWound(__instance, rig, attack, remoteDamagedLimb);
+            if (RalnozaMod.BleedingEnabled || RalnozaMod.WoundMarksEnabled) AddWound(__instance, rig, attack, catastrophic);
         }
         catch (Exception ex)
         {
@@ -195,7 +195,7 @@ internal static partial class DamageHooks
             Vector3 localPos = avatarBone.InverseTransformPoint(hitPoint + direction * 0.004f);
             Vector3 localDir = avatarBone.InverseTransformDirection(direction).normalized;
             FusionLimbSync.BroadcastRemoteDamageHit(ownerId, (byte)hitPart, attack.damage, boneId, localPos, localDir);
-            ConfirmFusionPlayerKillIfConfirmed(targetRig, attack);
+            ConfirmFusionPlayerKill(targetRig, attack);
         }
         catch (Exception exception)
         {
@@ -228,7 +228,7 @@ internal static partial class DamageHooks
         return false;
     }
 
-    private static void ConfirmFusionPlayerKillIfConfirmed(RigManager targetRig, Attack attack)
+    private static void ConfirmFusionPlayerKill(RigManager targetRig, Attack attack)
     {
         try
         {

@@ -72,18 +72,18 @@ internal static class TeamIndicator
         _nextRefreshTime = 0f;
     }
 
-    private static void ChangeMemberCount(byte ownerId, int delta)
+    private static void ChangeMemberCount(byte playerId, int delta)
     {
-        TeamMemberCounts.TryGetValue(ownerId, out int current);
+        TeamMemberCounts.TryGetValue(playerId, out int current);
         current += delta;
         // Counts at zero or below are removed, so ContainsKey means at least one relation.
         if (current > 0)
         {
-            TeamMemberCounts[ownerId] = current;
+            TeamMemberCounts[playerId] = current;
         }
         else
         {
-            TeamMemberCounts.Remove(ownerId);
+            TeamMemberCounts.Remove(playerId);
         }
     }
 
@@ -138,15 +138,15 @@ internal static class TeamIndicator
             }
             try
             {
-                if (!NetworkPlayerManager.TryGetPlayer(teammateId, out NetworkPlayer roster) || roster == null || roster.RigRefs == null)
+                if (!NetworkPlayerManager.TryGetPlayer(teammateId, out NetworkPlayer networkPlayer) || networkPlayer == null || networkPlayer.RigRefs == null)
                 {
                     continue;
                 }
-                if (roster.RigRefs.RigManager == null)
+                if (networkPlayer.RigRefs.RigManager == null)
                 {
                     continue;
                 }
-                ActivePlayers[teammateId] = roster.RigRefs.RigManager;
+                ActivePlayers[teammateId] = networkPlayer.RigRefs.RigManager;
             }
             catch { }
         }
