@@ -14,7 +14,7 @@ using Avatar = Il2CppSLZ.VRMK.Avatar;
 
 namespace Ralnoza;
 
-/// <summary>Verified game hit path plus temporary lightweight injury visuals.</summary>
+/// <summary>Game hit path plus temporary lightweight injury visuals.</summary>
 internal static partial class DamageHooks
 {
     // Manually spawned marks share one material and are nudged by Unity's dynamic
